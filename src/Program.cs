@@ -7,6 +7,7 @@ internal class Program
     [STAThread]
     internal static void Main()
     {
+        Run(Environment.GetCommandLineArgs());
     }
 
     private static void Run(string[] args)

@@ -8,6 +8,19 @@ using RestSharp;
 
 namespace SherpaCoordinator
 {
+	public static class ClassSystem
+	{
+		public static bool IsNotEmpty(string value)
+		{
+			return !String.IsNullOrEmpty(value);
+		}
+
+		public static string MaskPassword(string password)
+		{
+			return String.IsNullOrEmpty(password) ? "" : "********";
+		}
+	}
+
 	public struct Error
 	{
 		private bool _YesError;
