@@ -119,7 +119,7 @@ namespace SherpaCoordinator
 				{
 					cert = " /cert:name:" + QuoteArgument(cert);
 				}
-				string args = $"/audio-mode:2 /cert:ignore -clipboard -grab-keyboard -mouse-motion -decorations{cert} /t:{QuoteArgument(windowTitle)} /w:{width} /h:{height} /d:{QuoteArgument(d)} /u:{QuoteArgument(u)} /p:{QuoteArgument(p)} /v:{QuoteArgument(s)}";
+				string args = $"/audio-mode:2 /cert:ignore -clipboard -grab-keyboard -mouse-motion -decorations{cert} /t:{QuoteArgument(windowTitle)} /w:{width} /h:{height} /d:{QuoteArgument(d)} /u:{QuoteArgument(u)} /from-stdin:force /v:{QuoteArgument(s)}";
 				string logFile = Path.Combine(App.PathWLOG, windowTitle + ".log");
 				try
 				{
@@ -128,7 +128,7 @@ namespace SherpaCoordinator
 				catch
 				{
 				}
-				Process proc = Process.Start(new ProcessStartInfo()
+				using Process proc = Process.Start(new ProcessStartInfo()
 				{
 					EnvironmentVariables =
 					{
@@ -140,10 +140,13 @@ namespace SherpaCoordinator
 					WindowStyle = ProcessWindowStyle.Hidden,
 					UseShellExecute = false,
 					CreateNoWindow = true,
+					RedirectStandardInput = true,
 					FileName = App.FileXFreeRdp,
 					Arguments = args
 				});
 				Sessions.Add(new SessionItem(){WindowTitle = windowTitle, ProcId = proc.Id, SessionId = proc.SessionId, JobGUID = e.JobGUID, MachineIP = e.MachineIP, MachineLogin = e.MachineLogin });
+				proc.StandardInput.WriteLine(p);
+				proc.StandardInput.Close();
 				App.cLog.WriteProcessLog($"RdpSession {s}:{u}:{ClassSystem.MaskPassword(p)} created with Id: {proc.Id}, SessionId: {proc.SessionId}. WindowTitle: {windowTitle}");
 			}
 			catch (Exception ex)
@@ -194,7 +197,7 @@ namespace SherpaCoordinator
 					{
 						if (Sessions[i].ProcId > 0)
 						{
-							Process proc = Process.GetProcessById(Sessions[i].ProcId);
+							using Process proc = Process.GetProcessById(Sessions[i].ProcId);
 							if (proc.ProcessName == Path.GetFileNameWithoutExtension(App.FileXFreeRdp))
 							{
 								Sessions[i].SessionId = proc.SessionId;
@@ -295,7 +298,7 @@ namespace SherpaCoordinator
 				{
 					return;
 				}
-				Process proc = Process.GetProcessById(ProcId);
+				using Process proc = Process.GetProcessById(ProcId);
 				App.cLog.WriteProcessLog($"Session kill: WindowTitle: {WindowTitle}; ProcId: {ProcId}");
 				proc.Kill();
 				ProcId = 0;

@@ -100,10 +100,10 @@ namespace SherpaCoordinator.Tests
 			return port;
 		}
 
-		private int StartRobotMachine()
+		private int StartRobotMachine(string security = "-auth")
 		{
 			int port = FreePort();
-			Run("freerdp-shadow-cli", $"/bind-address:127.0.0.1 /port:{port} -auth", new StringBuilder());
+			Run("freerdp-shadow-cli", $"/bind-address:127.0.0.1 /port:{port} {security}", new StringBuilder());
 			return Listening(port);
 		}
 
@@ -135,6 +135,7 @@ namespace SherpaCoordinator.Tests
 			StringBuilder output = new StringBuilder();
 			Process coordinator = Run("dotnet", typeof(App).Assembly.Location, output);
 			Assert.True(coordinator.WaitForExit(30000));
+			coordinator.WaitForExit(); // and for the rest of its output
 			Assert.Contains($"set OrkestServer and OrkestRobotGUID in {Path.Combine(data, "setting.ini")}", Text(output));
 
 			File.WriteAllText(Path.Combine(data, "setting.ini"), "OrkestServer=http://127.0.0.1:1\nOrkestRobotGUID=\n");
@@ -145,13 +146,17 @@ namespace SherpaCoordinator.Tests
 		[Fact]
 		public void Poll_OpensOneSessionForEachJob()
 		{
-			int port = StartRobotMachine();
+			// The robot machine checks DOMAIN\robot's password by NLA: its NTLM hash of Secret1.
+			string sam = Path.Combine(data, "sam");
+			File.WriteAllText(sam, "robot:DOMAIN::ed50bdc9faa370e31ac4ee119fd51f48:::\n");
+			int port = StartRobotMachine($"/sec:nla /sam-file:{sam}");
 			Configure(Robot("job-1", $"127.0.0.1:{port}", "DOMAIN\\robot"), "DesktopWidth=1280\nDesktopHeight=720\n");
 			App.Start();
 			WaitFor(() => Log().Contains("Session already exists"));
 			Match created = Regex.Match(Log(), $@"RdpSession 127\.0\.0\.1:{port}:robot:\*+ created with Id: (\d+)");
 			string commandLine = File.ReadAllText($"/proc/{created.Groups[1].Value}/cmdline").Replace('\0', ' ');
 			Assert.Contains($"/t:Sherpa_127.0.0.1_{port}_DOMAIN_robot /w:1280 /h:720 /d:DOMAIN /u:robot", commandLine);
+			Assert.DoesNotContain("/p:", commandLine);
 			Assert.Single(Regex.Matches(Log(), "created with Id"));
 			Assert.DoesNotContain("Secret1", Log());
 		}
@@ -165,7 +170,7 @@ namespace SherpaCoordinator.Tests
 			int first = int.Parse(Regex.Match(Log(), @"created with Id: (\d+)").Groups[1].Value);
 			Assert.Contains($"Session kill: WindowTitle: Sherpa_127.0.0.1_", Log());
 			Assert.False(Alive(first));
-			Assert.True(Regex.Matches(Log(), "created with Id").Count >= 2);
+			WaitFor(() => Regex.Matches(Log(), "created with Id").Count >= 2);
 		}
 
 		[Fact]
@@ -204,6 +209,7 @@ namespace SherpaCoordinator.Tests
 			int session = int.Parse(Regex.Match(Text(output), @"created with Id: (\d+)").Groups[1].Value);
 			Process.Start("kill", $"-TERM {coordinator.Id}").WaitForExit();
 			Assert.True(coordinator.WaitForExit(30000));
+			coordinator.WaitForExit(); // and for the rest of its output
 			Assert.Contains($"Session kill: WindowTitle: Sherpa_127.0.0.1_", Text(output));
 			Assert.Contains("SherpaCoordinator stopped", Text(output));
 			Assert.False(Alive(session));
