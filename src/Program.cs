@@ -1,6 +1,5 @@
 using SherpaCoordinator;
 using System;
-using System.Net.NetworkInformation;
 
 internal class Program
 {

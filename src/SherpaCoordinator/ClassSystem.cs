@@ -1,10 +1,5 @@
 using System;
 using System.Data;
-using System.Net.Sockets;
-using System.Net.Mail;
-using System.Security.Cryptography;
-using System.Net.NetworkInformation;
-using RestSharp;
 
 namespace SherpaCoordinator
 {
