@@ -31,15 +31,14 @@ namespace SherpaCoordinator
 				.Select(a => new XAttribute(a.Name.LocalName, a.Value)).ToList();
 			if (!xElem.HasElements)
 			{
-				XElement xElement = new XElement(xElem.Name.LocalName, attrs)
+				return new XElement(xElem.Name.LocalName, attrs)
 				{
 					Value = xElem.Value
 				};
-				return xElement;
 			}
-			XElement xElement2 = new XElement(xElem.Name.LocalName, xElem.Elements().Select(e => RemoveNamespaces(e)));
-			xElement2.Add(attrs);
-			return xElement2;
+			XElement element = new XElement(xElem.Name.LocalName, xElem.Elements().Select(e => RemoveNamespaces(e)));
+			element.Add(attrs);
+			return element;
 		}
 
 		public override bool TryGetMember(GetMemberBinder binder, out object result)
@@ -66,7 +65,7 @@ namespace SherpaCoordinator
 			if (element != null)
 			{
 				result = (element.HasElements || element.HasAttributes) ?
-					new DynamicXml(element) as object : element.Value as object;
+					new DynamicXml(element) : element.Value;
 				return true;
 			}
 			return true;
