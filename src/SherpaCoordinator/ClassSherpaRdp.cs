@@ -34,22 +34,22 @@ namespace SherpaCoordinator
 			}
 		}
 
-		private bool NeedResetHungSession(ClassOrkest.UnattendedJobData e)
+		private bool NeedResetHungSession(ClassOrkest.UnattendedJobData job)
 		{
 			try
 			{
-				if (String.IsNullOrEmpty(e.MachineHeartbeat))
+				if (String.IsNullOrEmpty(job.MachineHeartbeat))
 				{
 					return false;
 				}
 				DateTime now = DateTime.UtcNow;
-				DateTime endSessionDate = DateTime.ParseExact(e.MachineHeartbeat, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+				DateTime endSessionDate = DateTime.ParseExact(job.MachineHeartbeat, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 				TimeSpan span = now - endSessionDate;
 				if (span.TotalMinutes < App.cOrkest.TimeResetHungSessions)
 				{
 					return false;
 				}
-				string windowTitle = e.WindowTitle();
+				string windowTitle = job.WindowTitle();
 				if (ResetHungSessionCache.ContainsKey(windowTitle))
 				{
 					endSessionDate = ResetHungSessionCache[windowTitle];
@@ -68,39 +68,39 @@ namespace SherpaCoordinator
 			}
 		}
 
-		internal void CreateSession(ClassOrkest.UnattendedJobData e)
+		internal void CreateSession(ClassOrkest.UnattendedJobData job)
 		{
 			try
 			{
 				Refresh();
-				string windowTitle = e.WindowTitle();
+				string windowTitle = job.WindowTitle();
 				for (int i = 0; i < Sessions.Count; i++)
 				{
 					if (Sessions[i].WindowTitle == windowTitle)
 					{
-						if (NeedResetHungSession(e))
+						if (NeedResetHungSession(job))
 						{
-							CloseSession(e);
-							App.cLog.WriteProcessLog($"The suspended session was reset. Preset reset time: {App.cOrkest.TimeResetHungSessions} minutes. MachineIP: {e.MachineIP}, MachineLogin: {e.MachineLogin}, WindowTitle: {windowTitle}");
-							App.cOrkest.AddLog($"The suspended session was reset. Preset reset time: {App.cOrkest.TimeResetHungSessions} minutes. MachineIP: {e.MachineIP}, MachineLogin: {e.MachineLogin}, WindowTitle: {windowTitle}", "Critical");
+							CloseSession(job);
+							App.cLog.WriteProcessLog($"The suspended session was reset. Preset reset time: {App.cOrkest.TimeResetHungSessions} minutes. MachineIP: {job.MachineIP}, MachineLogin: {job.MachineLogin}, WindowTitle: {windowTitle}");
+							App.cOrkest.AddLog($"The suspended session was reset. Preset reset time: {App.cOrkest.TimeResetHungSessions} minutes. MachineIP: {job.MachineIP}, MachineLogin: {job.MachineLogin}, WindowTitle: {windowTitle}", "Critical");
 							break;
 						}
-						App.cLog.WriteProcessLog($"Session already exists. MachineIP: {e.MachineIP}, MachineLogin: {e.MachineLogin}, WindowTitle: {windowTitle}");
+						App.cLog.WriteProcessLog($"Session already exists. MachineIP: {job.MachineIP}, MachineLogin: {job.MachineLogin}, WindowTitle: {windowTitle}");
 						return;
 					}
 				}
 				ResetHungSessionCache[windowTitle] = DateTime.UtcNow;
-				string s = e.MachineIP;
-				string d = e.MachineIP;
-				string u = e.MachineLogin;
-				string p = e.MachinePassword;
-				if (e.MachineLogin.Contains("\\"))
+				string s = job.MachineIP;
+				string d = job.MachineIP;
+				string u = job.MachineLogin;
+				string p = job.MachinePassword;
+				if (job.MachineLogin.Contains("\\"))
 				{
-					int n = e.MachineLogin.IndexOf("\\");
+					int n = job.MachineLogin.IndexOf("\\");
 					if (n > -1)
 					{
-						d = e.MachineLogin.Substring(0, n);
-						u = e.MachineLogin.Substring(n + 1);
+						d = job.MachineLogin.Substring(0, n);
+						u = job.MachineLogin.Substring(n + 1);
 					}
 				}
 				int width = App.cSetting.GetInt32("DesktopWidth", 1600);
@@ -143,7 +143,7 @@ namespace SherpaCoordinator
 					FileName = App.FileXFreeRdp,
 					Arguments = args
 				});
-				Sessions.Add(new SessionItem(){WindowTitle = windowTitle, ProcId = proc.Id, SessionId = proc.SessionId, JobGUID = e.JobGUID, MachineIP = e.MachineIP, MachineLogin = e.MachineLogin });
+				Sessions.Add(new SessionItem(){WindowTitle = windowTitle, ProcId = proc.Id, SessionId = proc.SessionId, JobGUID = job.JobGUID, MachineIP = job.MachineIP, MachineLogin = job.MachineLogin });
 				proc.StandardInput.WriteLine(p);
 				proc.StandardInput.Close();
 				App.cLog.WriteProcessLog($"RdpSession {s}:{u}:{ClassSystem.MaskPassword(p)} created with Id: {proc.Id}, SessionId: {proc.SessionId}. WindowTitle: {windowTitle}");
@@ -221,12 +221,12 @@ namespace SherpaCoordinator
 			}
 		}
 
-		internal void CloseSession(ClassOrkest.UnattendedJobData e)
+		internal void CloseSession(ClassOrkest.UnattendedJobData job)
 		{
 			try
 			{
 				Refresh();
-				string windowTitle = e.WindowTitle();
+				string windowTitle = job.WindowTitle();
 				for (int i = 0; i < Sessions.Count; i++)
 				{
 					if (Sessions[i].WindowTitle == windowTitle)
