@@ -90,17 +90,15 @@ namespace SherpaCoordinator
 					}
 				}
 				ResetHungSessionCache[windowTitle] = DateTime.UtcNow;
-				string s = job.MachineIP;
-				string d = job.MachineIP;
-				string u = job.MachineLogin;
-				string p = job.MachinePassword;
+				string domain = job.MachineIP;
+				string user = job.MachineLogin;
 				if (job.MachineLogin.Contains("\\"))
 				{
 					int n = job.MachineLogin.IndexOf("\\");
 					if (n > -1)
 					{
-						d = job.MachineLogin.Substring(0, n);
-						u = job.MachineLogin.Substring(n + 1);
+						domain = job.MachineLogin.Substring(0, n);
+						user = job.MachineLogin.Substring(n + 1);
 					}
 				}
 				int width = App.cSetting.GetInt32("DesktopWidth", 1600);
@@ -118,7 +116,7 @@ namespace SherpaCoordinator
 				{
 					cert = " /cert:name:" + QuoteArgument(cert);
 				}
-				string args = $"/audio-mode:2 /cert:ignore -clipboard -grab-keyboard -mouse-motion -decorations{cert} /t:{QuoteArgument(windowTitle)} /w:{width} /h:{height} /d:{QuoteArgument(d)} /u:{QuoteArgument(u)} /from-stdin:force /v:{QuoteArgument(s)}";
+				string args = $"/audio-mode:2 /cert:ignore -clipboard -grab-keyboard -mouse-motion -decorations{cert} /t:{QuoteArgument(windowTitle)} /w:{width} /h:{height} /d:{QuoteArgument(domain)} /u:{QuoteArgument(user)} /from-stdin:force /v:{QuoteArgument(job.MachineIP)}";
 				string logFile = Path.Combine(App.PathWLOG, windowTitle + ".log");
 				try
 				{
@@ -144,9 +142,9 @@ namespace SherpaCoordinator
 					Arguments = args
 				});
 				Sessions.Add(new SessionItem(){WindowTitle = windowTitle, ProcId = proc.Id, SessionId = proc.SessionId, JobGUID = job.JobGUID, MachineIP = job.MachineIP, MachineLogin = job.MachineLogin });
-				proc.StandardInput.WriteLine(p);
+				proc.StandardInput.WriteLine(job.MachinePassword);
 				proc.StandardInput.Close();
-				App.cLog.WriteProcessLog($"RdpSession {s}:{u}:{ClassSystem.MaskPassword(p)} created with Id: {proc.Id}, SessionId: {proc.SessionId}. WindowTitle: {windowTitle}");
+				App.cLog.WriteProcessLog($"RdpSession {job.MachineIP}:{user}:{ClassSystem.MaskPassword(job.MachinePassword)} created with Id: {proc.Id}, SessionId: {proc.SessionId}. WindowTitle: {windowTitle}");
 			}
 			catch (Exception ex)
 			{
@@ -254,8 +252,7 @@ namespace SherpaCoordinator
 				}
 				if (File.ReadAllText(logFile).Contains("ERRCONNECT_CONNECT_TRANSPORT_FAILED"))
 				{
-					string str = $"Failed new RDP connection for job {sessionItem.JobGUID}: {sessionItem.MachineIP} : {sessionItem.MachineLogin}: ERRCONNECT_CONNECT_TRANSPORT_FAILED";
-					App.cOrkest.AddLog(str, "Critical");
+					App.cOrkest.AddLog($"Failed new RDP connection for job {sessionItem.JobGUID}: {sessionItem.MachineIP} : {sessionItem.MachineLogin}: ERRCONNECT_CONNECT_TRANSPORT_FAILED", "Critical");
 				}
 				File.Delete(logFile);
 			}
